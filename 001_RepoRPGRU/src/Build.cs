@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
-using BepInEx.Configuration;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 

@@ -90,6 +90,14 @@ namespace RepoRPG_RU
             return n;
         }
 
+        // The number that picks a plural form: {0|one|few|many} gives 0, everything else -1.
+        public static int ChoiceIndex(string hole)
+        {
+            int bar = hole.IndexOf('|');
+            if (bar < 2 || hole[hole.Length - 1] != '}') return -1;
+            return FormatIndex(hole.Substring(0, bar) + "}");
+        }
+
         public static List<string> Holes(string s)
         {
             List<string> list = new List<string>();

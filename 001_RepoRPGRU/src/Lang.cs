@@ -18,6 +18,8 @@ namespace RepoRPG_RU
     //   of               one word form
     //   pattern          a frame with at least one {0}-style placeholder
     //   numbers, words   comma-separated indices; words may carry a gender letter suffix
+    //   names            comma-separated indices of the holes that take a game name
+    //   name             a game name
     //   @NAME[#key]      scoped to one caller; #key also records a sentence key
     //   data, data:stem  data file properties
     internal sealed class Lang
@@ -41,6 +43,10 @@ namespace RepoRPG_RU
         // grammatical form per index of a `words` entry (-1 where none was given)
         public readonly Dictionary<string, int[]> WordForms =
             new Dictionary<string, int[]>(StringComparer.Ordinal);
+        public readonly Dictionary<string, int[]> Named =
+            new Dictionary<string, int[]>(StringComparer.Ordinal);
+        public readonly Dictionary<string, string> GameNames =
+            new Dictionary<string, string>(StringComparer.Ordinal);
         public readonly Dictionary<string, string> Patterns =
             new Dictionary<string, string>(StringComparer.Ordinal);
         public readonly Dictionary<string, Dictionary<string, string>> Data =
@@ -96,7 +102,7 @@ namespace RepoRPG_RU
         {
             // numbers and words entries skip the placeholder check and do not count toward Entries
             // or Rejected. If none of their parts parse, they are dropped without a report.
-            if (e.Ctx == "numbers" || e.Ctx == "words")
+            if (e.Ctx == "numbers" || e.Ctx == "words" || e.Ctx == "names")
             {
                 var nums = new List<int>();
                 var forms = new List<int>();
@@ -124,7 +130,7 @@ namespace RepoRPG_RU
                 }
                 if (nums.Count > 0)
                 {
-                    (e.Ctx == "numbers" ? Numbers : Words)[e.Id] = nums.ToArray();
+                    (e.Ctx == "numbers" ? Numbers : e.Ctx == "names" ? Named : Words)[e.Id] = nums.ToArray();
                     if (grammarful) WordForms[e.Id] = forms.ToArray();
                 }
                 return;
@@ -159,6 +165,12 @@ namespace RepoRPG_RU
             if (e.Ctx == "term")
             {
                 Terms[e.Id] = e.Str;
+                return;
+            }
+
+            if (e.Ctx == "name")
+            {
+                GameNames[e.Id] = e.Str;
                 return;
             }
 
