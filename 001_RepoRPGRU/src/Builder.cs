@@ -35,24 +35,10 @@ namespace RepoRPG_RU
         /// <summary>One line for report.txt and the dumps: \\, \", tab, line breaks and control characters escaped.</summary>
         public static string Escape(string text)
         {
-            if (text == null) return "";
-            StringBuilder sb = new StringBuilder(text.Length + 8);
-            foreach (char c in text)
-            {
-                switch (c)
-                {
-                    case '\\': sb.Append("\\\\"); break;
-                    case '"': sb.Append("\\\""); break;
-                    case '\t': sb.Append("\\t"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    default:
-                        if (char.IsControl(c)) sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            return sb.ToString();
+            // The JSON form of a string without its quotes.
+            StringBuilder sb = new StringBuilder();
+            JsonText.WriteString(sb, text ?? "");
+            return sb.ToString(1, sb.Length - 2);
         }
 
         public static byte[] Build(byte[] original, BuildOptions o, Report r)

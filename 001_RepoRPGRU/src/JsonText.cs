@@ -149,7 +149,7 @@ namespace RepoRPG_RU
             return sb.ToString();
         }
 
-        static void WriteString(StringBuilder sb, string s)
+        internal static void WriteString(StringBuilder sb, string s)
         {
             sb.Append('"');
             for (int i = 0; i < s.Length; i++)
