@@ -5,7 +5,6 @@ namespace BepInEx
 {
     public static class Paths
     {
-        public static string BepInExRootPath { get; private set; }
         public static string PluginPath { get; set; }
         public static string ConfigPath { get; set; }
         public static string PatcherPluginPath { get; set; }
@@ -16,11 +15,11 @@ namespace BepInEx
         /// <summary>Points every path at a game folder laid out as BepInEx lays it out.</summary>
         public static void SetGameFolder(string game)
         {
-            BepInExRootPath = Path.Combine(game, "BepInEx");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PatcherPluginPath = Path.Combine(BepInExRootPath, "patchers");
-            BepInExAssemblyDirectory = Path.Combine(BepInExRootPath, "core");
+            string root = Path.Combine(game, "BepInEx");
+            PluginPath = Path.Combine(root, "plugins");
+            ConfigPath = Path.Combine(root, "config");
+            PatcherPluginPath = Path.Combine(root, "patchers");
+            BepInExAssemblyDirectory = Path.Combine(root, "core");
             ManagedPath = Path.Combine(game, "Managed");
             DllSearchPaths = new string[0];
         }
