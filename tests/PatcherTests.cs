@@ -48,8 +48,15 @@ namespace RepoRPG_RU.Tests
                 Assert.Contains("Enabled = true", cfg);
                 Assert.Contains("DumpStrings = false", cfg);
 
+                // MenuFont is read at run time, so a copy built with it off still asks for the font.
+                game.Setting("MenuFont", "false");
                 game.Setting("DumpStrings", "true");
                 Assert.Contains("выгружены", game.Start());
+                using (ModuleDefinition copy = Game.Read(game.Copy))
+                    Assert.Contains(copy.GetType("RepoRPG.Ui").Methods.First(m => m.Name == "MenuFont").Body.Instructions,
+                        i => i.Operand is MethodReference m && m.FullName.Contains("RepoRPG_RU.Loc::MenuFont"));
+                Assert.Contains("шрифт меню: мест, где мод теперь спрашивает шрифт у русификатора: 1",
+                    File.ReadAllText(Path.Combine(game.Config, "RepoRPG_RU", "report.txt")));
                 string dump = Path.Combine(game.Config, "RepoRPG_RU", "dump");
                 Assert.Contains("Ui::Title\tret\tStart game", File.ReadAllText(Path.Combine(dump, "literals.tsv")));
                 Assert.Contains("items/name\tyes\tRusty Sword", File.ReadAllText(Path.Combine(dump, "data-strings.tsv")));

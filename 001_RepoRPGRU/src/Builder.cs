@@ -88,7 +88,7 @@ namespace RepoRPG_RU
 
                     Dictionary<MethodDefinition, HashSet<int>> hooked = new Dictionary<MethodDefinition, HashSet<int>>();
                     if (translate != null && o.Settings.DisplayHooks) HookMethods(bodies, o.Rules, translate, hooked, r);
-                    if (menuFont != null && o.Settings.MenuFont) HookFonts(bodies, o.Rules, menuFont, r);
+                    if (menuFont != null) HookFonts(bodies, o.Rules, menuFont, r);
 
                     List<Probe> probes = FindProbes(bodies, o.Rules, r);
                     if (o.Settings.TranslateStrings || o.Dump) Literals(bodies, o, r, probes, hooked);
