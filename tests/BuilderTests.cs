@@ -41,6 +41,8 @@ namespace RepoRPG_RU.Tests
             Assert.Equal(new[] { 2, 1, 1, 1, 2, 1 },
                 new[] { r.Replaced, r.ReplacedScoped, r.SkippedToken, r.SkippedProbe, r.SkippedVeto, r.Probes });
             Assert.Equal("1.0.0.1", r.NewVersion);
+            // A word searched for inside a text matters as much as a prefix does.
+            Assert.True(Analysis.ProbeMatters(new Probe { Text = "Boss", Kind = ProbeKind.Inside }, new Rules()));
         }
 
         [Fact]

@@ -159,10 +159,10 @@ namespace RepoRPG_RU {
             // A placeholder such as "{0}".
             if (p.Text.Length >= 3 && p.Text[0] == '{' && p.Text[p.Text.Length - 1] == '}') return false;
             // Only ASCII letters count as letters. digits stays true only while every character is
-            // an ASCII letter or digit.
+            // an ASCII digit.
             bool letters = false, digits = true;
             foreach (char c in p.Text) {
-                if ((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z')) letters = true;
+                if ((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z')) { letters = true; digits = false; }
                 else if (c < '0' || c > '9') digits = false;
             }
             if (!letters) return false;                       // padding, separators
