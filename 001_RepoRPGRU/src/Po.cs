@@ -55,7 +55,7 @@ namespace RepoRPG_RU
                 {
                     // A msgctxt or msgid that follows a msgstr starts a new entry even without a
                     // blank line between them.
-                    if (field == 3) Flush(ref ctx, ref id, ref str, file, entryLine, output);
+                    if (str != null) Flush(ref ctx, ref id, ref str, file, entryLine, output);
                     ctx = Unquote(line, file, lineNo, problems);
                     field = 1;
                     entryLine = lineNo;
@@ -64,7 +64,7 @@ namespace RepoRPG_RU
                 if (line.StartsWith("msgid_plural", StringComparison.Ordinal)) { field = 0; continue; }
                 if (line.StartsWith("msgid", StringComparison.Ordinal))
                 {
-                    if (field == 3) Flush(ref ctx, ref id, ref str, file, entryLine, output);
+                    if (str != null) Flush(ref ctx, ref id, ref str, file, entryLine, output);
                     id = Unquote(line, file, lineNo, problems);
                     // Keeping entryLine on the msgctxt line makes reports point at the start of
                     // the entry.
