@@ -732,6 +732,7 @@ namespace RepoRPG_RU
         // The gender of a string that parses as a noun phrase, or -1.
         static int Gender(string text)
         {
+            if (things == null) return -1;
             int count;
             string owner;
             bool lower;
