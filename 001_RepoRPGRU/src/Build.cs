@@ -54,7 +54,7 @@ namespace RepoRPG_RU {
         public bool             HaveRuntime;
         public bool             Dump;
         public string           Stamp;
-        public string           RuntimeAssemblyName = "RepoRPG_RU";
+        public string           RuntimeAssemblyName = BuildInfo.RuntimeAssembly;
         public Version          RuntimeVersion = new Version(0, 0, 0, 0);
         public bool             RequirePlugin = true;
         public List<string>     SearchDirs = new List<string>();                 // extra places to look for libraries

@@ -65,7 +65,7 @@ namespace RepoRPG_RU
         /// Load folds in each file name and then its bytes, so renaming a .po file changes the
         /// fingerprint.
         /// </summary>
-        public ulong Fingerprint = 14695981039346656037UL;
+        public ulong Fingerprint = Hash.Seed;
 
         public int Entries;
         public int Rejected;

@@ -115,11 +115,11 @@ namespace RepoRPG_RU
         {
             // With no plugin folder there is nothing to find, so the run returns without logging.
             if (string.IsNullOrEmpty(env.PluginPath) || !Directory.Exists(env.PluginPath)) return;
-            Settings settings = Settings.Load(Path.Combine(env.ConfigPath ?? "", "RepoRPG_RU.cfg"), true);
+            Settings settings = Settings.Load(Path.Combine(env.ConfigPath ?? "", Settings.FileName), true);
 
             // The translator's own DLL fixes home, and the copy is written beside it as
             // RepoRPG.dll. When several match, the first in case-insensitive path order wins.
-            string myDll = FindFile(env.PluginPath, "RepoRPG_RU.dll");
+            string myDll = FindFile(env.PluginPath, BuildInfo.RuntimeFile);
             string home = myDll != null ? Path.GetDirectoryName(myDll) : null;
             string output = home != null ? Path.Combine(home, OutputName) : null;
 
@@ -197,7 +197,7 @@ namespace RepoRPG_RU
                 return;
             }
 
-            string myDll = Path.Combine(home, "RepoRPG_RU.dll");
+            string myDll = Path.Combine(home, BuildInfo.RuntimeFile);
             Version runtime = null;
             // The version of the translator DLL goes into the stamp. If it can't be read, the
             // stamp holds "-".
@@ -206,11 +206,11 @@ namespace RepoRPG_RU
 
             // Отпечаток кода мода, правил и словаря. Если он совпадает со вшитым отпечатком, выстроенная
             // копия уже есть.
-            ulong origHash = Hash.Fnv(14695981039346656037UL, original.Bytes);
+            ulong origHash = Hash.Fnv(Hash.Seed, original.Bytes);
             // The stamp holds the layout tag, the translator version, hashes of the original
             // bytes, the dictionary and the rules, the settings signature and the runtime version.
             // A change in any field forces a rebuild.
-            string stamp = "2|0.2.1|" + origHash.ToString("x16") + "|" + lang.Fingerprint.ToString("x16")
+            string stamp = "2|" + BuildInfo.Version + "|" + origHash.ToString("x16") + "|" + lang.Fingerprint.ToString("x16")
                 + "|" + rules.Fingerprint.ToString("x16") + "|" + settings.Signature
                 + "|" + (runtime == null ? "-" : runtime.ToString());
 
@@ -274,7 +274,7 @@ namespace RepoRPG_RU
             // UTF-8 without a byte order mark.
             System.Text.UTF8Encoding utf8 = new System.Text.UTF8Encoding(false);
             System.Text.StringBuilder text = new System.Text.StringBuilder();
-            text.Append("RepoRPG RU ").Append("0.2.1").Append(" - отчёт о последней сборке перевода\n");
+            text.Append("RepoRPG RU ").Append(BuildInfo.Version).Append(" - отчёт о последней сборке перевода\n");
             text.Append("оригинал: ").Append(original.Path).Append("  (версия ").Append(report.OriginalVersion).Append(")\n");
             text.Append("копия:    версия ").Append(report.NewVersion).Append('\n');
             text.Append("словарь:  ").Append(lang.Entries).Append(" записей из ").Append(lang.Files.Count)

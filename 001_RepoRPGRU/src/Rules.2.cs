@@ -42,7 +42,7 @@ namespace RepoRPG_RU
         /// Load folds each file's bytes into this seed in sorted path order. Unlike Lang, file
         /// names are not hashed here, so renaming a rules file alone leaves the value unchanged.
         /// </summary>
-        public ulong Fingerprint = 14695981039346656037UL;    // FNV-1a, over every rules file
+        public ulong Fingerprint = Hash.Seed;    // FNV-1a, over every rules file
 
         public int FileCount;
 

@@ -146,7 +146,7 @@ namespace RepoRPG_RU {
             }
             // Without a config folder, default Settings are used. Otherwise the file
             // RepoRPG_RU.cfg under that folder is loaded.
-            Settings cfg = config == null ? new Settings() : Settings.Load(Path.Combine(config, "RepoRPG_RU.cfg"), false);
+            Settings cfg = config == null ? new Settings() : Settings.Load(Path.Combine(config, Settings.FileName), false);
             if (!cfg.Enabled || !cfg.DisplayHooks || !cfg.MenuFont) {
                 summary = "шрифт не подключён: выключено в RepoRPG_RU.cfg (MenuFont = false)";
                 return null;

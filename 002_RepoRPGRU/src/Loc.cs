@@ -608,7 +608,7 @@ namespace RepoRPG_RU
 
             // Line breaks come first among the separators, in Lines mode: unknown lines stay as
             // they are, but at least one line must be known.
-            if ((outer = Parts(text, "\n", 0, depth)) != null)
+            if ((outer = Parts(text, "\n", Lines, depth)) != null)
             {
                 return outer;
             }
@@ -633,29 +633,29 @@ namespace RepoRPG_RU
             }
 
             // Cells of a line: "Sixth  ·  Temple", "Reset for the day  |  Lose all remaining charges".
-            if ((outer = Parts(text, "  ·  ", 1, depth)) != null) { return outer; }
+            if ((outer = Parts(text, "  ·  ", Cells, depth)) != null) { return outer; }
             // The wide "  ·  " comes before " · ", so "A  ·  B" is not cut into "A " and " B" with
             // blanks left on the pieces.
-            if ((outer = Parts(text, " · ", 1, depth)) != null) { return outer; }
-            if ((outer = Parts(text, " | ", 1, depth)) != null) { return outer; }
-            if ((outer = Parts(text, "   ", 1, depth)) != null) { return outer; }
+            if ((outer = Parts(text, " · ", Cells, depth)) != null) { return outer; }
+            if ((outer = Parts(text, " | ", Cells, depth)) != null) { return outer; }
+            if ((outer = Parts(text, "   ", Cells, depth)) != null) { return outer; }
 
             // Several sentences, each looked up on its own.
             if ((outer = Sentences(text, depth)) != null) { return outer; }
 
             // Names used together keep their separator: "Potion + Pot", "Spring – Summer".
-            if ((outer = Parts(text, " + ", 2, depth)) != null) { return outer; }
-            if ((outer = Parts(text, " – ", 2, depth)) != null) { return outer; }
-            if ((outer = Parts(text, " - ", 2, depth)) != null)
+            if ((outer = Parts(text, " + ", Phrase, depth)) != null) { return outer; }
+            if ((outer = Parts(text, " – ", Phrase, depth)) != null) { return outer; }
+            if ((outer = Parts(text, " - ", Phrase, depth)) != null)
             {
                 return outer;
             }
 
             // "Title: description" pieces, each looked up on its own.
-            if ((outer = Parts(text, ": ", 3, depth)) != null) { return outer; }
+            if ((outer = Parts(text, ": ", Label, depth)) != null) { return outer; }
             // Commas are tried last among separators, by the Phrase rule: "Fire, Ice" splits only
             // if each side is known or looks like a name.
-            if ((outer = Parts(text, ", ", 2, depth)) != null) { return outer; }
+            if ((outer = Parts(text, ", ", Phrase, depth)) != null) { return outer; }
 
             // A bracket at the end - "MANA POTION (HAND SIZE: 3)" - with each side translated on its own.
             if ((outer = Bracket(text, depth)) != null) { return outer; }
@@ -2279,7 +2279,7 @@ namespace RepoRPG_RU
             }
 
             string config = FindConfigPath(home);
-            Settings settings = config == null ? new Settings() : Settings.Load(Path.Combine(config, "RepoRPG_RU.cfg"), false);
+            Settings settings = config == null ? new Settings() : Settings.Load(Path.Combine(config, Settings.FileName), false);
             // With the mod or its display hooks turned off, Load returns before any table is set,
             // so T gives lines back as they are.
             if (!settings.Enabled || !settings.DisplayHooks)
