@@ -224,8 +224,8 @@ namespace RepoRPG_RU {
             // At least one character must lie between the brackets. "<Start>b__0" gives "Start";
             // "<>c" gives null.
             if (n.Length < 3 || n[0] != '<') return null;
-            int on = n.IndexOf('>');
-            return on > 1 ? n.Substring(1, on - 1) : null;
+            int close = n.IndexOf('>');
+            return close > 1 ? n.Substring(1, close - 1) : null;
         }
 
         /// <summary>Type::Method, the key a scope rule names.</summary>
@@ -261,7 +261,7 @@ namespace RepoRPG_RU {
                 case StackBehaviour.PopAll: return false;
                 case StackBehaviour.Varpop:
                     // Ret pops a value only when the method returns one.
-                    if (op.Code == Cil.Code.Ret) pop = ((MethodReference)owner).ReturnType.FullName == "System.Void" ? 0 : 1;
+                    if (op.Code == Cil.Code.Ret) pop = owner.ReturnType.FullName == "System.Void" ? 0 : 1;
                     else if (op.Code == Cil.Code.Calli) {
                         CallSite cs = ins.Operand as CallSite;
                         if (cs == null) return false;

@@ -76,10 +76,9 @@ namespace RepoRPG_RU
                 try { env.SearchDirs.Add(Path.GetDirectoryName(typeof(object).Assembly.Location)); } catch { }
                 env.SearchDirs.Add(Paths.PluginPath);
                 env.SearchDirs.Add(Paths.PatcherPluginPath);
-                ManualLogSource sink = log;
-                env.Info = delegate(string s) { sink.LogInfo(s); };
-                env.Warn = delegate(string s) { sink.LogWarning(s); };
-                env.Error = delegate(string s) { sink.LogError(s); };
+                env.Info = delegate(string s) { log.LogInfo(s); };
+                env.Warn = delegate(string s) { log.LogWarning(s); };
+                env.Error = delegate(string s) { log.LogError(s); };
                 Worker.Run(env);
             }
             catch (Exception error)

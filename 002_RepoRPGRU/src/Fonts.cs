@@ -109,7 +109,7 @@ namespace RepoRPG_RU {
             // holding Gate.
             lock (Gate) {
                 StringBuilder log = new StringBuilder();
-                Object ours = null;
+                object ours = null;
                 string summary;
                 try {
                     // Any exception escaping the search rejects the font for the rest of the
@@ -841,10 +841,10 @@ namespace RepoRPG_RU {
                 if (family == null || osNames == null) return;
                 string[] names = osNames.Invoke(null, null) as string[];
                 if (names == null) return;
-                bool have2 = false;
-                foreach (string n in names) if (String.Equals(n, family, StringComparison.OrdinalIgnoreCase)) have2 = true;
+                bool installed = false;
+                foreach (string n in names) if (String.Equals(n, family, StringComparison.OrdinalIgnoreCase)) installed = true;
                 log.Append("шрифт «").Append(family).Append("» среди системных (")
-                   .Append(names.Length).Append("): ").Append(have2 ? "есть" : "нет").Append('\n');
+                   .Append(names.Length).Append("): ").Append(installed ? "есть" : "нет").Append('\n');
             }
 
             public bool CanAskSystem { get { return system != null; } }

@@ -483,17 +483,17 @@ namespace RepoRPG_RU
             { int i = 0; while (i < n && !IsDigit(text[i])) { i++; } if (i == n) { return null; } }
             var shape = new StringBuilder(n);
             var found = new List<string>(4);
-            int gap = 0, i2 = 0;
+            int gap = 0, at = 0;
             // Each number becomes one NumberMark in the key, and its text is kept in order; e.g.
             // "ACHIEVEMENT UNLOCKED (6 OF 18)" gives a key with two marks and the values "6" and
             // "18".
-            while (i2 < n)
+            while (at < n)
             {
-                if (!IsDigit(text[i2])) { i2++; continue; }
-                int end = NumberEnd(text, i2);
-                shape.Append(text, gap, i2 - gap).Append(NumberMark);
-                found.Add(text.Substring(i2, end - i2));
-                gap = i2 = end;
+                if (!IsDigit(text[at])) { at++; continue; }
+                int end = NumberEnd(text, at);
+                shape.Append(text, gap, at - gap).Append(NumberMark);
+                found.Add(text.Substring(at, end - at));
+                gap = at = end;
             }
             shape.Append(text, gap, n - gap);
             string template;
@@ -741,14 +741,14 @@ namespace RepoRPG_RU
             if (open == '\0') { return null; }
 
             // The opening bracket that matches the last one.
-            int depthLeft = 0, at = -1;
+            int nesting = 0, at = -1;
             // Scans back counting brackets of the closing kind, so "Axe (Iron (Old))" pairs the
             // last ')' with the first '('.
             for (int k = n - 1; k >= 0; k--)
             {
                 char ch = text[k];
-                if (ch == last) { depthLeft++; }
-                else if (ch == open && --depthLeft == 0) { at = k; break; }
+                if (ch == last) { nesting++; }
+                else if (ch == open && --nesting == 0) { at = k; break; }
             }
             // The bracket must follow a space, not stand at the start of the line, and hold at
             // least one character.
@@ -3159,21 +3159,19 @@ namespace RepoRPG_RU
                     return null;
                 }
 
-                int structure = letters;
-
                 // A pattern taken from the plain strings needs at least three letters of fixed text.
-                if (structure < (explicitPattern ? 1 : 3))
+                if (letters < (explicitPattern ? 1 : 3))
                 {
                     return null;
                 }
 
-                var tight = new Pattern { Lits = lits.ToArray(), Slots = slots.ToArray(), Template = translation, Ghosts = ghosts == null ? null : ghosts.ToArray(), Tight = structure < 14, Glued = glued.ToArray(), Numeric = numeric.ToArray() };
+                var pattern = new Pattern { Lits = lits.ToArray(), Slots = slots.ToArray(), Template = translation, Ghosts = ghosts == null ? null : ghosts.ToArray(), Tight = letters < 14, Glued = glued.ToArray(), Numeric = numeric.ToArray() };
 
                 // E.g. "MAX {0}" is a counter: one hole and only capitals and spaces around it.
-                if (tight.Tight && tight.Slots.Length == 1 && structure > 0)
+                if (pattern.Tight && pattern.Slots.Length == 1 && letters > 0)
                 {
                     bool capitals = true;
-                    foreach (string l in tight.Lits)
+                    foreach (string l in pattern.Lits)
                     {
                         for (int q = 0; q < l.Length; q++)
                         {
@@ -3181,83 +3179,83 @@ namespace RepoRPG_RU
                             if (ch != ' ' && (ch < 'A' || ch > 'Z')) { capitals = false; break; }
                         }
                     }
-                    tight.Counter = capitals;   // "ITEM", "MAX": a count beside a word in capitals
+                    pattern.Counter = capitals;   // "ITEM", "MAX": a count beside a word in capitals
                 }
 
-                tight.Dropped = new bool[tight.Slots.Length];
+                pattern.Dropped = new bool[pattern.Slots.Length];
                 var stated = Fmt.Holes(translation);   // the holes the translation uses, so a hole it leaves out is known
-                for (int d = 0; d < tight.Slots.Length; d++)
+                for (int d = 0; d < pattern.Slots.Length; d++)
                 {
                     bool inTarget = false;
                     foreach (string s in stated)
                     {
                         // A hole counts as used whether the translation prints it or picks a
                         // plural form by it.
-                        if (Fmt.FormatIndex(s) == tight.Slots[d] || Fmt.ChoiceIndex(s) == tight.Slots[d])
+                        if (Fmt.FormatIndex(s) == pattern.Slots[d] || Fmt.ChoiceIndex(s) == pattern.Slots[d])
                         {
                             inTarget = true;
                         }
                     }
-                    tight.Dropped[d] = !inTarget;
+                    pattern.Dropped[d] = !inTarget;
                 }
 
-                tight.Kind = new byte[tight.Slots.Length];
-                tight.Roomy = new bool[tight.Slots.Length];
-                tight.Framed = new bool[tight.Slots.Length];
-                tight.Known = new bool[tight.Slots.Length];
-                tight.Form = new int[tight.Slots.Length];
-                tight.Rarity = new bool[tight.Slots.Length];
+                pattern.Kind = new byte[pattern.Slots.Length];
+                pattern.Roomy = new bool[pattern.Slots.Length];
+                pattern.Framed = new bool[pattern.Slots.Length];
+                pattern.Known = new bool[pattern.Slots.Length];
+                pattern.Form = new int[pattern.Slots.Length];
+                pattern.Rarity = new bool[pattern.Slots.Length];
                 if (names != null && names.Length != 0)
                 {
-                    tight.Named = new bool[tight.Slots.Length];
-                    for (int n = 0; n < tight.Slots.Length; n++) { tight.Named[n] = Array.IndexOf(names, tight.Slots[n]) >= 0; }
+                    pattern.Named = new bool[pattern.Slots.Length];
+                    for (int n = 0; n < pattern.Slots.Length; n++) { pattern.Named[n] = Array.IndexOf(names, pattern.Slots[n]) >= 0; }
                 }
-                for (int n = 0; n < tight.Slots.Length; n++)   // holes the file marks as words, with the form they take
+                for (int n = 0; n < pattern.Slots.Length; n++)   // holes the file marks as words, with the form they take
                 {
-                    int i = words == null ? -1 : Array.IndexOf(words, tight.Slots[n]);
+                    int i = words == null ? -1 : Array.IndexOf(words, pattern.Slots[n]);
                     int code = i >= 0 && forms != null && i < forms.Length ? forms[i] : -1;
-                    tight.Known[n] = i >= 0;
+                    pattern.Known[n] = i >= 0;
                     // The low two bits are the gender form, and a code of 4 or more also marks a
                     // rarity hole; e.g. 5 gives form 1 and rarity.
-                    tight.Form[n] = code >= 0 ? code & 3 : -1;
-                    tight.Rarity[n] = code >= 4;
+                    pattern.Form[n] = code >= 0 ? code & 3 : -1;
+                    pattern.Rarity[n] = code >= 4;
                 }
 
-                for (int w = 0; w < tight.Slots.Length; w++)
+                for (int w = 0; w < pattern.Slots.Length; w++)
                 {
                     // runLens holds the number of letters in each piece of fixed text, so a hole
                     // is framed by the pieces at w and w + 1.
-                    tight.Framed[w] = structure >= 30 && runLens[w] >= 3 && runLens[w + 1] >= 3;
+                    pattern.Framed[w] = letters >= 30 && runLens[w] >= 3 && runLens[w + 1] >= 3;
                 }
 
                 // A hole starts a clause after a line start, a tag or a stop, and ends one before a line end,
                 // a stop, a tag, or a capital, bracket or dash after a space.
-                for (int b = 0; b < tight.Slots.Length; b++)
+                for (int b = 0; b < pattern.Slots.Length; b++)
                 {
-                    string here = tight.Lits[b];
-                    string next = tight.Lits[b + 1];
+                    string here = pattern.Lits[b];
+                    string next = pattern.Lits[b + 1];
                     int n = here.Length;
                     // E.g. in "Cost: {0} gold" the hole is a Value, in "Cost: {0}" a Clause, and
                     // in "{0}" alone a Line.
-                    bool begins = b == 0 && n == 0, ends = b == tight.Slots.Length - 1 && next.Length == 0;
+                    bool begins = b == 0 && n == 0, ends = b == pattern.Slots.Length - 1 && next.Length == 0;
                     bool starts = begins || here[n - 1] == '\n', finish = ends || next[0] == '\n';
                     bool lead = starts || here[n - 1] == '>' || (n > 1 && here[n - 1] == ' ' && (here[n - 2] == '.' || here[n - 2] == '!' || here[n - 2] == '?' || here[n - 2] == ':' || here[n - 2] == '-' || here[n - 2] == '>'));
                     bool tail = finish || next[0] == '.' || next[0] == '!' || next[0] == '?' || next[0] == ':' || next[0] == '<'
                                 || (next.Length > 1 && next[0] == ' ' && ((next[1] >= 'A' && next[1] <= 'Z') || next[1] == '<' || next[1] == '-' || next[1] == '('))
                                 || (next.Length > 2 && next[0] == ' ' && next[1] == ' ' && (next[2] == '(' || next[2] == '-' || next[2] == '<'));
-                    tight.Kind[b] = (starts && finish) ? Line : ((lead && tail) ? Clause : Value);
+                    pattern.Kind[b] = (starts && finish) ? Line : ((lead && tail) ? Clause : Value);
                     bool dashed = n > 1 && here[n - 1] == ' ' && (here[n - 2] == '\u2013' || here[n - 2] == '\u2014');
                     // Roomy needs a clause start, or a dash and a space, before the hole and a
                     // clause end after it.
-                    tight.Roomy[b] = (lead || dashed) && tail;
+                    pattern.Roomy[b] = (lead || dashed) && tail;
                 }
 
-                foreach (string l in tight.Lits)
+                foreach (string l in pattern.Lits)
                 {
-                    tight.Weight += l.Length;
+                    pattern.Weight += l.Length;
                 }
 
-                return tight;
+                return pattern;
             }
 
             // Matches a line against the fixed text and fills the translation with the values found.
@@ -3697,13 +3695,13 @@ namespace RepoRPG_RU
 
                 // cells counts blank-separated words; e.g. "Big Red Fire Ball Two" has five and
                 // fails.
-                int cells = 0; bool blank = false;
+                int cells = 0; bool inCell = false;
                 for (int i = 0; i < v.Length; i++)
                 {
                     if (v[i] == '<' || v[i] == '>') { return false; }
                     bool here = !IsBlank(v[i]);
-                    if (here && !blank) { cells++; }
-                    blank = here;
+                    if (here && !inCell) { cells++; }
+                    inCell = here;
                 }
 
                 return cells <= Cell;
